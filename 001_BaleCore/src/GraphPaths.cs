@@ -225,7 +225,7 @@ public static class GraphDraftJson
             // One plain address per entry. MailAddress is deliberately lenient - it accepts
             // display names and folded lines - so requiring it to survive the round trip
             // unchanged is what rejects those instead.
-            if (!MailAddress.TryCreate(address, out var parsed) || parsed.Address != address)
+            if (!System.Net.Mail.MailAddress.TryCreate(address, out var parsed) || parsed.Address != address)
             {
                 throw new BaleException(BaleError.BadArgument, $"\"{MailText.Clean(address, 100)}\" isn't a plain email address.");
             }

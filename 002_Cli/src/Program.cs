@@ -161,10 +161,10 @@ internal static class Program
     {
         if (!AccountAliases.IsValid(alias))
             throw new BaleException(
-                BaleError.BadRequest,
+                BaleError.BadArgument,
                 $"\"{alias}\" can't be a short name: use 1 to 32 letters, digits or '-', starting with a letter or digit.");
         if (accounts.Any(a => a.AccountId != ownAccountId && string.Equals(a.Alias, alias, StringComparison.OrdinalIgnoreCase)))
-            throw new BaleException(BaleError.BadRequest, $"Another account is already called \"{alias}\".");
+            throw new BaleException(BaleError.BadArgument, $"Another account is already called \"{alias}\".");
     }
 
     internal static async Task<int> AccountList(CancellationToken ct)

@@ -82,7 +82,7 @@ internal sealed class BaleAuth
             await TokenFor(account)(ct);
             return true;
         }
-        catch (BaleException ex) when (ex.Kind == BaleError.AuthRequired)
+        catch (BaleException ex) when (ex.Kind == BaleError.SignInRequired)
         {
             return false;
         }

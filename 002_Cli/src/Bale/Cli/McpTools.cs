@@ -207,7 +207,7 @@ internal static class McpTools
         // mailboxes' personal mail in its place and hide that the mailbox is unavailable. One owner searches it.
         if (Blank(mailbox) is not null && accounts.Count > 1)
         {
-            throw new BaleException(BaleError.UserError,
+            throw new BaleException(BaleError.BadArgument,
                 "Name the account when you search a shared mailbox.");
         }
         // Every account concurrently: each search is its own HTTP round trip.
@@ -234,7 +234,7 @@ internal static class McpTools
         {
             // Every account failed and there is nothing to return: a successful empty list here would claim the
             // mailboxes had no matching mail at all. (A failure among users who do match still returns their rows.)
-            throw new BaleException(BaleError.GraphError,
+            throw new BaleException(BaleError.Graph,
                 string.Join(" ", failures.Select(f => $"[{f.Alias}] {f.Error}")));
         }
         // The cap is worked out here, after the searches, so the merged result stays within 1 to
@@ -380,7 +380,7 @@ internal static class McpTools
     /// max are quietly lowered: max_chars 0 throws, and 250000 becomes 100000.
     /// </summary>
     private static int Clamp(int value, int min, int max, string name) => value < min
-        ? throw new BaleException(BaleError.UserError, $"{name} must be at least {min}.")
+        ? throw new BaleException(BaleError.BadArgument, $"{name} must be at least {min}.")
         : Math.Min(value, max);
 
     /// <summary>
@@ -395,6 +395,6 @@ internal static class McpTools
         }
         return DateOnly.TryParseExact(value.Trim(), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateOnly date)
             ? date
-            : throw new BaleException(BaleError.UserError, $"{name} must be a date as yyyy-MM-dd, not \"{MailText.Clean(value, 40)}\".");
+            : throw new BaleException(BaleError.BadArgument, $"{name} must be a date as yyyy-MM-dd, not \"{MailText.Clean(value, 40)}\".");
     }
 }
