@@ -32,7 +32,7 @@ internal sealed class BaleAuth
             .Build();
         // The cache file "msal.cache" sits in the home folder, and every BaleAuth built on the
         // same home shares it, so the CLI and the MCP server see the same sign-ins.
-        var properties = new StorageCreationPropertiesBuilder("msal.cache", home).Build();
+        var properties = new StorageCreationPropertiesBuilder("msal.cache", home).WithLinuxUnprotectedFile().Build();
         var cache = await MsalCacheHelper.CreateAsync(properties);
         cache.RegisterCache(app.UserTokenCache);
         return new BaleAuth(app);
@@ -138,6 +138,7 @@ internal static partial class ConsoleWindow
     /// <summary>The window handle, or 0 when there is no console.</summary>
     public static IntPtr Handle()
     {
+        if (!OperatingSystem.IsWindows()) return IntPtr.Zero;
         var console = GetConsoleWindow();
         // With no console window, 0 is returned rather than calling GetAncestor on a null handle.
         return console == IntPtr.Zero ? IntPtr.Zero : GetAncestor(console, GaRootOwner);
