@@ -36,6 +36,7 @@ builder.Logging.SetMinimumLevel(LogLevel.Warning);
 builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, 0, l => l.UseHttps(server)));
 var app = builder.Build();
 SignIn.Map(app, cloud);
+Graph.Map(app, cloud);
 await app.StartAsync();
 var httpsPort = new Uri(app.Urls.First()).Port;
 
@@ -43,7 +44,14 @@ var proxy = new TcpListener(IPAddress.Loopback, proxyPort);
 proxy.Start();
 Console.WriteLine($"export HTTPS_PROXY=http://127.0.0.1:{((IPEndPoint)proxy.LocalEndpoint).Port}");
 Console.WriteLine($"export SSL_CERT_FILE={caFile}");
-while (true) _ = Tunnel(await proxy.AcceptTcpClientAsync());
+try
+{
+    while (true) _ = Tunnel(await proxy.AcceptTcpClientAsync(app.Lifetime.ApplicationStopping));
+}
+catch (OperationCanceledException)
+{
+    await app.StopAsync();
+}
 
 // One CONNECT: the request head is read byte by byte, so nothing of the TLS that follows is taken with it.
 async Task Tunnel(TcpClient client)
