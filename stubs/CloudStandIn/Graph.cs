@@ -12,7 +12,8 @@ public static class Graph
 {
     public static void Map(WebApplication app, Cloud cloud)
     {
-        foreach (var mailbox in new[] { app.MapGroup("/v1.0/me"), app.MapGroup("/v1.0/users/{address}") })
+        var me = app.MapGroup("/v1.0/me");
+        foreach (var mailbox in new[] { me, app.MapGroup("/v1.0/users/{address}") })
         {
             mailbox.AddEndpointFilter(async (context, next) => Authorise(cloud, context.HttpContext) ?? await next(context));
             mailbox.MapGet("/mailFolders", (HttpContext http) => Folders(http, null));
@@ -24,6 +25,69 @@ public static class Graph
             mailbox.MapGet("/messages/{id}/attachments", (HttpContext http, string id) =>
                 WithMessage(http, id, (_, message) => Page(http.Request, (message["attachments"]?.AsArray() ?? []).Select(a => a!.DeepClone()).ToList())));
         }
+
+        // Drafts, in the signed-in user's own mailbox only: a new one, a reply, and a change to one.
+        me.MapPost("/messages", async (HttpContext http) =>
+        {
+            var draft = (await JsonNode.ParseAsync(http.Request.Body))!.AsObject();
+            return WithMessage(http, null, (box, _) => Draft(http, box, draft));
+        });
+        foreach (var verb in new[] { "createReply", "createReplyAll" })
+            me.MapPost("/messages/{id}/" + verb, async (HttpContext http, string id) =>
+            {
+                var request = (await JsonNode.ParseAsync(http.Request.Body))!.AsObject();
+                return WithMessage(http, id, (box, original) => Draft(http, box, Reply(box, original, request, verb == "createReplyAll")));
+            });
+        me.MapPatch("/messages/{id}", async (HttpContext http, string id) =>
+        {
+            var changes = (await JsonNode.ParseAsync(http.Request.Body))!.AsObject();
+            return WithMessage(http, id, (box, message) =>
+            {
+                foreach (var (name, value) in changes) message[name] = value?.DeepClone();
+                return Results.Json(View(box, message, default));
+            });
+        });
+    }
+
+    /// <summary>A new draft in the Drafts folder, with its own id and (unless it replies) conversation.</summary>
+    private static IResult Draft(HttpContext http, User box, JsonObject draft)
+    {
+        var id = "draft-" + Guid.NewGuid().ToString("N");
+        draft["id"] = id;
+        draft["conversationId"] ??= "conv-" + id;
+        draft["parentFolderId"] = box.Folder("drafts")!.Id;
+        draft["from"] = Cloud.Person($"{box.Name} <{box.Address}>");
+        draft["receivedDateTime"] = DateTimeOffset.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
+        draft["isDraft"] = true;
+        draft["isRead"] = true;
+        box.Messages.Add(draft);
+        return Results.Json(View(box, draft, default), statusCode: 201);
+    }
+
+    /// <summary>A reply to the original's sender (and, for all, its other recipients less the user), with the
+    /// comment above the quoted original, in the original's conversation.</summary>
+    private static JsonObject Reply(User box, JsonObject original, JsonObject request, bool all)
+    {
+        bool NotMe(JsonNode? person) => !string.Equals((string?)person?["emailAddress"]?["address"], box.Address, StringComparison.OrdinalIgnoreCase);
+        JsonArray People(params IEnumerable<JsonNode?> people) => new(people.Where(NotMe).Select(p => p!.DeepClone()).ToArray());
+        var quoted = (string?)original["body"]?["contentType"] == "html"
+            ? (string?)original["body"]?["content"]
+            : WebUtility.HtmlEncode((string?)original["body"]?["content"]).Replace("\n", "<br>");
+        var sender = original["from"]?["emailAddress"];
+        return new JsonObject
+        {
+            ["subject"] = "RE: " + original["subject"],
+            ["conversationId"] = original["conversationId"]?.DeepClone(),
+            ["toRecipients"] = People(all ? [original["from"], .. original["toRecipients"]?.AsArray() ?? []] : [original["from"]]),
+            ["ccRecipients"] = People(all ? original["ccRecipients"]?.AsArray() ?? [] : []),
+            ["categories"] = request["message"]?["categories"]?.DeepClone() ?? new JsonArray(),
+            ["body"] = new JsonObject
+            {
+                ["contentType"] = "html",
+                ["content"] = $"<div>{request["comment"]}</div><hr><div>From: {WebUtility.HtmlEncode($"{sender?["name"]} <{sender?["address"]}>")}<br>"
+                    + $"Sent: {original["receivedDateTime"]}<br>Subject: {WebUtility.HtmlEncode((string?)original["subject"])}</div>{quoted}",
+            },
+        };
     }
 
     /// <summary>A token this stand-in issued, and for users/{address}/ a mailbox shared with its user and the
@@ -97,12 +161,13 @@ public static class Graph
         }
     }
 
-    private static IResult WithMessage(HttpContext http, string id, Func<User, JsonObject, IResult> answer)
+    /// <summary>Answers from one message (none for a null id) while no other call changes the mailbox.</summary>
+    private static IResult WithMessage(HttpContext http, string? id, Func<User, JsonObject, IResult> answer)
     {
         var box = Mailbox(http);
         lock (box.Messages)
         {
-            var message = box.Messages.FirstOrDefault(m => (string?)m["id"] == id);
+            var message = id is null ? new JsonObject() : box.Messages.FirstOrDefault(m => (string?)m["id"] == id);
             return message is null ? NotFound() : answer(box, message);
         }
     }
