@@ -30,13 +30,13 @@ public static class Graph
         me.MapPost("/messages", async (HttpContext http) =>
         {
             var draft = (await JsonNode.ParseAsync(http.Request.Body))!.AsObject();
-            return WithMessage(http, null, (box, _) => Draft(http, box, draft));
+            return Draft(Mailbox(http), draft);
         });
         foreach (var verb in new[] { "createReply", "createReplyAll" })
             me.MapPost("/messages/{id}/" + verb, async (HttpContext http, string id) =>
             {
                 var request = (await JsonNode.ParseAsync(http.Request.Body))!.AsObject();
-                return WithMessage(http, id, (box, original) => Draft(http, box, Reply(box, original, request, verb == "createReplyAll")));
+                return WithMessage(http, id, (box, original) => Draft(box, Reply(box, original, request, verb == "createReplyAll")));
             });
         me.MapPatch("/messages/{id}", async (HttpContext http, string id) =>
         {
@@ -50,7 +50,7 @@ public static class Graph
     }
 
     /// <summary>A new draft in the Drafts folder, with its own id and (unless it replies) conversation.</summary>
-    private static IResult Draft(HttpContext http, User box, JsonObject draft)
+    private static IResult Draft(User box, JsonObject draft)
     {
         var id = "draft-" + Guid.NewGuid().ToString("N");
         draft["id"] = id;
@@ -60,8 +60,11 @@ public static class Graph
         draft["receivedDateTime"] = DateTimeOffset.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
         draft["isDraft"] = true;
         draft["isRead"] = true;
-        box.Messages.Add(draft);
-        return Results.Json(View(box, draft, default), statusCode: 201);
+        lock (box.Messages)
+        {
+            box.Messages.Add(draft);
+            return Results.Json(View(box, draft, default), statusCode: 201);
+        }
     }
 
     /// <summary>A reply to the original's sender (and, for all, its other recipients less the user), with the
@@ -161,13 +164,13 @@ public static class Graph
         }
     }
 
-    /// <summary>Answers from one message (none for a null id) while no other call changes the mailbox.</summary>
-    private static IResult WithMessage(HttpContext http, string? id, Func<User, JsonObject, IResult> answer)
+    /// <summary>Answers from one message while no other call changes the mailbox.</summary>
+    private static IResult WithMessage(HttpContext http, string id, Func<User, JsonObject, IResult> answer)
     {
         var box = Mailbox(http);
         lock (box.Messages)
         {
-            var message = id is null ? new JsonObject() : box.Messages.FirstOrDefault(m => (string?)m["id"] == id);
+            var message = box.Messages.FirstOrDefault(m => (string?)m["id"] == id);
             return message is null ? NotFound() : answer(box, message);
         }
     }
@@ -181,7 +184,7 @@ public static class Graph
         if (skip + top < items.Count)
         {
             var next = request.Query.Where(p => p.Key != "$skip").Append(new("$skip", (skip + top).ToString(CultureInfo.InvariantCulture)));
-            page["@odata.nextLink"] = "https://graph.microsoft.com" + request.PathBase + request.Path + QueryString.Create(next);
+            page["@odata.nextLink"] = "https://graph.microsoft.com" + request.Path + QueryString.Create(next);
         }
         return Results.Json(page);
     }
