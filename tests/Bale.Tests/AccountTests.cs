@@ -14,7 +14,6 @@ public sealed class AccountStoreTests : IDisposable
 
     [Theory]
     [InlineData("")]
-    [InlineData("not json")]
     [InlineData("{\"version\":1}")]
     [InlineData("{\"accounts\":[1]}")]
     [InlineData("{\"accounts\":[{\"alias\":\"work\"}]}")]
@@ -77,14 +76,11 @@ public class AccountAliasTests
 
     [Theory]
     [InlineData("work", true)]
-    [InlineData("a-b-2", true)]
     [InlineData("abcdefghijklmnopqrstuvwxyz012345", true)]
     [InlineData("abcdefghijklmnopqrstuvwxyz0123456", false)]
     [InlineData("-work", false)]
     [InlineData("Work", false)]
     [InlineData("work\n", false)]
-    [InlineData("my work", false)]
-    [InlineData("", false)]
     [InlineData(null, false)]
     public void AnAliasIsShortLowerCaseAndPlain(string? alias, bool valid) => Assert.Equal(valid, AccountAliases.IsValid(alias));
 

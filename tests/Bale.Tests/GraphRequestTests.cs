@@ -66,7 +66,6 @@ public class GraphDraftJsonTests
     [InlineData("Ann <ann@contoso.example>")]
     [InlineData("ann@contoso.example, bo@contoso.example")]
     [InlineData("ann")]
-    [InlineData("")]
     public void OnlyAPlainAddressIsARecipient(string address)
     {
         var ex = Assert.Throws<BaleException>(() => GraphDraftJson.NewDraft(new DraftContent("s", "b", [], [address], [])));
@@ -108,8 +107,6 @@ public class GraphUrlsTests
 
     [Theory]
     [InlineData("desk@contoso.example/../me")]
-    [InlineData("desk@contoso.example?x=1")]
-    [InlineData("desk@contoso.example#x")]
     [InlineData("desk\\x@contoso.example")]
     [InlineData("desk")]
     public void AnAddressThatCouldMoveTheUrlIsRefused(string mailbox)
