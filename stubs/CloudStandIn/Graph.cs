@@ -23,7 +23,7 @@ public static class Graph
             mailbox.MapGet("/messages/{id}", (HttpContext http, string id) =>
                 WithMessage(http, id, (box, message) => Results.Json(View(box, message, http.Request.Query["$select"]))));
             mailbox.MapGet("/messages/{id}/attachments", (HttpContext http, string id) =>
-                WithMessage(http, id, (_, message) => Page(http.Request, (message["attachments"]?.AsArray() ?? []).Select(a => a!.DeepClone()).ToList())));
+                WithMessage(http, id, (_, message) => Page(http.Request, (message["attachments"]?.AsArray() ?? []).ToList(), a => a!.DeepClone())));
         }
 
         // Drafts, in the signed-in user's own mailbox only: a new one, a reply, and a change to one.
@@ -125,16 +125,16 @@ public static class Graph
         if (parent is not null && under is null) return NotFound();
         lock (box.Messages)
         {
-            return Page(http.Request, box.Folders.Where(f => f.ParentFolderId == under?.Id).Select(f =>
+            return Page(http.Request, box.Folders.Where(f => f.ParentFolderId == under?.Id).ToList(), f =>
             {
                 var held = box.Messages.Where(m => (string?)m["parentFolderId"] == f.Id).ToList();
-                return (JsonNode)new JsonObject
+                return new JsonObject
                 {
                     ["id"] = f.Id, ["displayName"] = f.DisplayName, ["parentFolderId"] = f.ParentFolderId,
                     ["totalItemCount"] = held.Count, ["unreadItemCount"] = held.Count(m => (bool?)m["isRead"] != true),
                     ["childFolderCount"] = box.Folders.Count(c => c.ParentFolderId == f.Id),
                 };
-            }).ToList());
+            });
         }
     }
 
@@ -159,8 +159,8 @@ public static class Graph
         {
             return Page(http.Request, box.Messages
                 .Where(m => folder is null || (string?)m["parentFolderId"] == folder.Id)
-                .Where(filter).Where(search).OrderByDescending(Received)
-                .Select(m => (JsonNode)View(box, m, query["$select"])).ToList());
+                .Where(filter).Where(search).OrderByDescending(Received).ToList(),
+                m => View(box, m, query["$select"]));
         }
     }
 
@@ -175,12 +175,13 @@ public static class Graph
         }
     }
 
-    /// <summary>$top at a time from $skip, with an absolute @odata.nextLink while more remain.</summary>
-    private static IResult Page(HttpRequest request, IReadOnlyList<JsonNode> items)
+    /// <summary>$top at a time from $skip, each made into its answer, with an absolute @odata.nextLink while more
+    /// remain.</summary>
+    private static IResult Page<T>(HttpRequest request, IReadOnlyList<T> items, Func<T, JsonNode> answer)
     {
         var top = int.TryParse(request.Query["$top"], out var t) ? t : 10;
         var skip = int.TryParse(request.Query["$skip"], out var s) ? s : 0;
-        var page = new JsonObject { ["value"] = new JsonArray(items.Skip(skip).Take(top).ToArray()) };
+        var page = new JsonObject { ["value"] = new JsonArray(items.Skip(skip).Take(top).Select(answer).ToArray()) };
         if (skip + top < items.Count)
         {
             var next = request.Query.Where(p => p.Key != "$skip").Append(new("$skip", (skip + top).ToString(CultureInfo.InvariantCulture)));
