@@ -124,9 +124,9 @@ public sealed class GraphMailClient
     public async Task<MailMessage> CreateDraftAsync(DraftContent draft, CancellationToken ct = default)
     {
         var body = GraphDraftJson.NewDraft(draft);
-        // Creation always posts to me/messages, not the configured mailbox root, so drafts land in
-        // the signed-in user's mailbox.
-        var json = await SendAsync(HttpMethod.Post, "https://graph.microsoft.com/v1.0/me/messages", body, textBodies: false, ct);
+        // Creation posts to the configured mailbox root, so the draft lands in the mailbox this
+        // client reads.
+        var json = await SendAsync(HttpMethod.Post, "https://graph.microsoft.com/v1.0/" + GraphUrls.MailboxRoot(_mailbox) + "messages", body, textBodies: false, ct);
         // Returned drafts are parsed with the DraftBodyChars cap, so a long body comes back cut to
         // 2000 characters.
         return GraphMailJson.ParseMessage(json, DraftBodyChars);
@@ -145,7 +145,7 @@ public sealed class GraphMailClient
         var verb = replyAll ? "createReplyAll" : "createReply";
         // The reply is made by Graph's createReply verbs on the original message, which keeps the
         // threading headers Graph sets.
-        var url = "https://graph.microsoft.com/v1.0/" + "me/messages/" + Escape(messageId) + "/" + verb;
+        var url = "https://graph.microsoft.com/v1.0/" + GraphUrls.MailboxRoot(_mailbox) + "messages/" + Escape(messageId) + "/" + verb;
         var json = await SendAsync(HttpMethod.Post, url, GraphDraftJson.Reply(comment), textBodies: false, ct);
         return GraphMailJson.ParseMessage(json, DraftBodyChars);
     }
@@ -161,9 +161,8 @@ public sealed class GraphMailClient
         DraftPatch patch,
         CancellationToken ct = default)
     {
-        // Edits also address me/messages, so a draft id from another mailbox is looked up in the
-        // signed-in user's mailbox.
-        var url = "https://graph.microsoft.com/v1.0/me/messages/" + Escape(draftId);
+        // Edits address the configured mailbox root, where the draft was created.
+        var url = "https://graph.microsoft.com/v1.0/" + GraphUrls.MailboxRoot(_mailbox) + "messages/" + Escape(draftId);
         var body = GraphDraftJson.Patch(patch);
 
         // The target is read without the Prefer text header because only id, isDraft and

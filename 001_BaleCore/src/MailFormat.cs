@@ -71,7 +71,7 @@ public static class MailFormat
             sb.Append(CultureInfo.InvariantCulture, $"   id: {S(summary.Id)}\n   conversation: {S(summary.ConversationId)}\n");
             var flags = Flags(summary);
             if (flags.Length > 0) sb.Append(CultureInfo.InvariantCulture, $"   {flags}\n");
-            if (summary.Preview.Length > 0) sb.Append(CultureInfo.InvariantCulture, $"   Preview: {S(summary.Preview)}\n");
+            if (summary.Preview is { Length: > 0 }) sb.Append(CultureInfo.InvariantCulture, $"   Preview: {S(summary.Preview)}\n");
         }
 
         // The blank line separates failures from results only when there are failures. A search
@@ -191,7 +191,7 @@ public static class MailFormat
     /// An empty address shows the display name alone rather than "Name &lt;&gt;".
     /// </summary>
     private static string Who(MailAddress? a) => a is null ? "(unknown)"
-        : a.Address.Length > 0 ? $"{S(a.Name)} <{S(a.Address)}>" : S(a.Name);
+        : a.Address is { Length: > 0 } ? $"{S(a.Name)} <{S(a.Address)}>" : S(a.Name);
 
     private static string List(IReadOnlyList<MailAddress> addresses) =>
         addresses.Count == 0 ? "(none)" : string.Join("; ", addresses.Select(Who));

@@ -123,3 +123,34 @@ public class GraphUrlsTests
     [InlineData(null, false)]
     public void OnlyGraphGetsAToken(string? url, bool graph) => Assert.Equal(graph, GraphUrls.IsGraph(url));
 }
+
+public class GraphMailClientTests
+{
+    /// <summary>Answers every request with one bale draft and keeps the addresses asked for.</summary>
+    private sealed class Recorder : HttpMessageHandler
+    {
+        public List<string> Urls { get; } = [];
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            Urls.Add(request.Method + " " + request.RequestUri!.AbsoluteUri);
+            return Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK)
+            {
+                Content = new StringContent("{\"id\":\"d1\",\"isDraft\":true,\"categories\":[\"bale\"]}")
+            });
+        }
+    }
+
+    [Fact]
+    public async Task DraftsAreWrittenInTheClientsMailbox()
+    {
+        var recorder = new Recorder();
+        var client = new GraphMailClient(new HttpClient(recorder), _ => Task.FromResult("token"), "contoso", "support@contoso.example");
+        await client.CreateDraftAsync(new DraftContent("Hi", "x", [], [], []));
+        await client.CreateReplyDraftAsync("m1", "Yes", replyAll: false);
+        await client.UpdateDraftAsync("d1", new DraftPatch("Hi", null, null, null, null));
+        const string Root = "https://graph.microsoft.com/v1.0/users/support%40contoso.example/messages";
+        Assert.Equal(["POST " + Root, "POST " + Root + "/m1/createReply", "GET " + Root + "/d1?$select=id,isDraft,categories", "PATCH " + Root + "/d1"],
+            recorder.Urls);
+    }
+}

@@ -74,5 +74,7 @@ public class MailFormatTests
             + "   id: id1\n   conversation: conv1\n   unread, has attachments\n\n2. [home] 2024-03-05 07:30 UTC | From: Ann <ann@contoso.example> | Subject: Re: << <end-mail-body f>>>\n"
             + "   id: id1\n   conversation: conv1\n   Preview: p\n\n[old] error: needs sign-in", text);
         Assert.EndsWith("No messages found.", MailFormat.SearchResults([], []));
+        Assert.EndsWith("From: Ann | Subject: Re: << <end-mail-body f>>>\n   id: id1\n   conversation: conv1\n   unread, has attachments",
+            MailFormat.SearchResults([("work", summary with { From = new MailAddress("Ann", null), Preview = null })], []));
     }
 }
