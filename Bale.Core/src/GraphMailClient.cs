@@ -53,7 +53,7 @@ public sealed class GraphMailClient
             : root + "mailFolders/" + Escape(parentId) + "/childFolders";
         // Asks for 100 folders per page; PagesAsync follows nextLinks with no stop limit, so at
         // most MaxPages pages are read.
-        var url = first + "?$top=100&$select=id,displayName,parentFolderId,totalItemCount,unreadItemCount,childFolderCount";
+        var url = first + "?$top=100&$select=" + GraphMailQuery.FolderSelect;
         IReadOnlyList<MailFolder> Parse(string json) => GraphMailJson.ParseFolders(json);
         return await PagesAsync(url, Parse, null, false, ct);
     }
@@ -65,7 +65,7 @@ public sealed class GraphMailClient
         var url = GraphMailQuery.Search(search, root);
         // The limit is capped at 100, so a request for 250 returns at most 100; a zero or negative
         // limit makes PagesAsync stop after the first page and Take return nothing.
-        var limit = Math.Min(search.Limit, 100);
+        var limit = Math.Min(search.Limit, GraphMailQuery.MaxLimit);
         IReadOnlyList<MailSummary> Parse(string json) => GraphMailJson.ParseMessages(json);
         var all = await PagesAsync(url, Parse, limit, true, ct);
         // Pages arrive whole, so the list can overshoot the limit; Take trims it, e.g. limit 30
@@ -77,12 +77,10 @@ public sealed class GraphMailClient
     public async Task<MailMessage> GetMessageAsync(string id, int maxBodyChars, CancellationToken ct = default)
     {
         var mailbox = GraphUrls.MailboxRoot(_mailbox);
-        var select = "id,conversationId,subject,from,toRecipients,receivedDateTime,isRead,isDraft,"
-            + "hasAttachments,bodyPreview,webLink,ccRecipients,internetMessageId,body";
-        var url = mailbox + "messages/" + Escape(id) + "?$select=" + select;
+        var url = mailbox + "messages/" + Escape(id) + "?$select=" + GraphMailQuery.MessageSelect;
         // The relative URL from MailboxRoot is joined to the v1.0 base here because this read
         // bypasses PagesAsync.
-        var json = await SendAsync(HttpMethod.Get, "https://graph.microsoft.com/v1.0/" + url, null, textBodies: true, ct);
+        var json = await SendAsync(HttpMethod.Get, GraphUrls.Root + url, null, textBodies: true, ct);
         return GraphMailJson.ParseMessage(json, maxBodyChars);
     }
 
@@ -113,7 +111,7 @@ public sealed class GraphMailClient
         CancellationToken ct = default)
     {
         var url = GraphUrls.MailboxRoot(_mailbox) + "messages/" + Escape(messageId)
-            + "/attachments?$select=" + "id,name,contentType,size,isInline" + "&$top=100";
+            + "/attachments?$select=" + GraphMailQuery.AttachmentSelect + "&$top=100";
         IReadOnlyList<MailAttachment> Parse(string json) => GraphMailJson.ParseAttachments(json);
         return await PagesAsync(url, Parse, null, false, ct);
     }
@@ -126,7 +124,7 @@ public sealed class GraphMailClient
         var body = GraphDraftJson.NewDraft(draft);
         // Creation posts to the configured mailbox root, so the draft lands in the mailbox this
         // client reads.
-        var json = await SendAsync(HttpMethod.Post, "https://graph.microsoft.com/v1.0/" + GraphUrls.MailboxRoot(_mailbox) + "messages", body, textBodies: false, ct);
+        var json = await SendAsync(HttpMethod.Post, GraphUrls.Root + GraphUrls.MailboxRoot(_mailbox) + "messages", body, textBodies: false, ct);
         // Returned drafts are parsed with the DraftBodyChars cap, so a long body comes back cut to
         // 2000 characters.
         return GraphMailJson.ParseMessage(json, DraftBodyChars);
@@ -145,7 +143,7 @@ public sealed class GraphMailClient
         var verb = replyAll ? "createReplyAll" : "createReply";
         // The reply is made by Graph's createReply verbs on the original message, which keeps the
         // threading headers Graph sets.
-        var url = "https://graph.microsoft.com/v1.0/" + GraphUrls.MailboxRoot(_mailbox) + "messages/" + Escape(messageId) + "/" + verb;
+        var url = GraphUrls.Root + GraphUrls.MailboxRoot(_mailbox) + "messages/" + Escape(messageId) + "/" + verb;
         var json = await SendAsync(HttpMethod.Post, url, GraphDraftJson.Reply(comment), textBodies: false, ct);
         return GraphMailJson.ParseMessage(json, DraftBodyChars);
     }
@@ -162,7 +160,7 @@ public sealed class GraphMailClient
         CancellationToken ct = default)
     {
         // Edits address the configured mailbox root, where the draft was created.
-        var url = "https://graph.microsoft.com/v1.0/" + GraphUrls.MailboxRoot(_mailbox) + "messages/" + Escape(draftId);
+        var url = GraphUrls.Root + GraphUrls.MailboxRoot(_mailbox) + "messages/" + Escape(draftId);
         var body = GraphDraftJson.Patch(patch);
 
         // The target is read without the Prefer text header because only id, isDraft and
@@ -177,10 +175,10 @@ public sealed class GraphMailClient
         }
         // The category match ignores case, so "Bale" or "BALE" on a draft counts as bale-owned; a
         // draft with no categories fails here.
-        if (!GraphMailJson.ParseCategories(target).Any(c => string.Equals(c, "bale", StringComparison.OrdinalIgnoreCase)))
+        if (!GraphMailJson.ParseCategories(target).Any(c => string.Equals(c, GraphDraftJson.DraftCategory, StringComparison.OrdinalIgnoreCase)))
         {
             throw new BaleException(BaleError.BadArgument,
-                "bale didn't create that draft (it has no \"" + "bale"
+                "bale didn't create that draft (it has no \"" + GraphDraftJson.DraftCategory
                 + "\" category), so bale won't change it: ask the user to edit it in Outlook,"
                 + " or create a new draft.");
         }
@@ -201,7 +199,7 @@ public sealed class GraphMailClient
         CancellationToken ct)
     {
         var all = new List<T>();
-        string? url = "https://graph.microsoft.com/v1.0/" + firstRelative;
+        string? url = GraphUrls.Root + firstRelative;
         // With MaxPages at 10 the read stops after ten requests even if Graph still offers a
         // nextLink, so results can be silently partial.
         for (var page = 0; page < MaxPages && url is not null; page++)

@@ -21,7 +21,7 @@ internal sealed class BaleContext
         // BALE_HOME, when set, is passed in ahead of the user profile folder, and BaleConfig.Home
         // decides which one to use.
         Home = BaleConfig.Home(
-            Environment.GetEnvironmentVariable("BALE_HOME"),
+            Environment.GetEnvironmentVariable(BaleConfig.HomeVariable),
             Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
         Store = new AccountStore(Path.Combine(Home, "accounts.json"));
         // One HttpClient per context is reused by every mail client, so connections are pooled
@@ -37,7 +37,7 @@ internal sealed class BaleContext
     public HttpClient Http { get; }
 
     public static string ClientId() =>
-        BaleConfig.ClientId(Environment.GetEnvironmentVariable("BALE_CLIENT_ID"));
+        BaleConfig.ClientId(Environment.GetEnvironmentVariable(BaleConfig.ClientIdVariable));
 
     /// <summary>The Microsoft sign-in, built once.</summary>
     public async Task<BaleAuth> AuthAsync()
