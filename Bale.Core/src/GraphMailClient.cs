@@ -54,8 +54,7 @@ public sealed class GraphMailClient
         // Asks for 100 folders per page; PagesAsync follows nextLinks with no stop limit, so at
         // most MaxPages pages are read.
         var url = first + "?$top=100&$select=" + GraphMailQuery.FolderSelect;
-        IReadOnlyList<MailFolder> Parse(string json) => GraphMailJson.ParseFolders(json);
-        return await PagesAsync(url, Parse, null, false, ct);
+        return await PagesAsync(url, GraphMailJson.ParseFolders, null, false, ct);
     }
 
     /// <summary>Find mail, most recent first.</summary>
@@ -66,8 +65,7 @@ public sealed class GraphMailClient
         // The limit is capped at 100, so a request for 250 returns at most 100; a zero or negative
         // limit makes PagesAsync stop after the first page and Take return nothing.
         var limit = Math.Min(search.Limit, GraphMailQuery.MaxLimit);
-        IReadOnlyList<MailSummary> Parse(string json) => GraphMailJson.ParseMessages(json);
-        var all = await PagesAsync(url, Parse, limit, true, ct);
+        var all = await PagesAsync(url, GraphMailJson.ParseMessages, limit, true, ct);
         // Pages arrive whole, so the list can overshoot the limit; Take trims it, e.g. limit 30
         // with pages of 25 reads two pages, 50 items, and returns 30.
         return all.Take(limit).ToList();
@@ -97,8 +95,7 @@ public sealed class GraphMailClient
         CancellationToken ct = default)
     {
         var url = GraphMailQuery.Thread(conversationId, GraphUrls.MailboxRoot(_mailbox));
-        IReadOnlyList<MailMessage> Parse(string json) => GraphMailJson.ParseThread(json, maxBodyChars);
-        var all = await PagesAsync(url, Parse, null, true, ct);
+        var all = await PagesAsync(url, json => GraphMailJson.ParseThread(json, maxBodyChars), null, true, ct);
         // A message with no received time sorts as DateTimeOffset.MinValue, so it lands oldest and
         // is the first dropped by TakeLast when the thread is longer than maxMessages.
         return all.OrderBy(m => m.Summary.Received ?? DateTimeOffset.MinValue)
@@ -112,8 +109,7 @@ public sealed class GraphMailClient
     {
         var url = GraphUrls.MailboxRoot(_mailbox) + "messages/" + Escape(messageId)
             + "/attachments?$select=" + GraphMailQuery.AttachmentSelect + "&$top=100";
-        IReadOnlyList<MailAttachment> Parse(string json) => GraphMailJson.ParseAttachments(json);
-        return await PagesAsync(url, Parse, null, false, ct);
+        return await PagesAsync(url, GraphMailJson.ParseAttachments, null, false, ct);
     }
 
     /// <summary>
