@@ -18,8 +18,8 @@ public sealed record BaleAccount(string Alias, string AccountId, string Username
         get
         {
             // A null AccountId gives -1 here and the property is false, rather than throwing.
-            var slash = AccountId?.LastIndexOf('.') ?? -1;
-            return slash >= 0 && string.Equals(AccountId.Substring(slash + 1), PersonalTenant, StringComparison.OrdinalIgnoreCase);
+            var dot = AccountId?.LastIndexOf('.') ?? -1;
+            return dot >= 0 && string.Equals(AccountId.Substring(dot + 1), PersonalTenant, StringComparison.OrdinalIgnoreCase);
         }
     }
 }

@@ -43,7 +43,7 @@ internal static class McpTools
         {
             options.ToolCollection.Add(tool);
         }
-        // bale owns stdout as the MCP channel, so its log and trace files remain the diagnostics a hung client
+        // bale owns stdout as the MCP channel, so its log on stderr remains the diagnostics a hung client
         // would otherwise get nowhere to read.
         Log.Info("MCP server on stdio");
         // The stdio transport holds stdout for protocol frames, so any other writes to stdout
